@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using CyberScreenSaverSetup;
 using Microsoft.Win32;
 using Xunit;
 
