@@ -46,11 +46,6 @@ namespace CyberScreenSaverSetup.Tests
             return Path.Combine(Product.System32, name);
         }
 
-        private static RegistryKey OpenEntry(RegistryKey root)
-        {
-            return root.OpenSubKey(Product.UninstallKeyPath);
-        }
-
         [Fact]
         public void InstallPlanOnAnEmptyMachineListsFiveStepsAndNothingToCopy()
         {
@@ -72,7 +67,7 @@ namespace CyberScreenSaverSetup.Tests
             foreach (string name in Product.Docs.Concat(new[] { Product.UninstallerName }))
                 Assert.True(File.Exists(Path.Combine(Product.ProgramDir, name)), name);
             using (RegistryKey root = Product.UninstallRoot())
-            using (RegistryKey entry = OpenEntry(root))
+            using (RegistryKey entry = root.OpenSubKey(Product.UninstallKeyPath))
                 Assert.Equal("2.1.0", entry.GetValue("DisplayVersion"));
         }
 
@@ -90,7 +85,7 @@ namespace CyberScreenSaverSetup.Tests
             Assert.False(Directory.Exists(Product.ProgramDir));
             Assert.False(Directory.Exists(Product.PreviousDir));
             using (RegistryKey root = Product.UninstallRoot())
-            using (RegistryKey entry = OpenEntry(root))
+            using (RegistryKey entry = root.OpenSubKey(Product.UninstallKeyPath))
                 Assert.Null(entry);
         }
 
