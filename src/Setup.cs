@@ -114,7 +114,7 @@ namespace CyberScreenSaverSetup
                 // A failed write turns the file off for the rest of the run, but later lines still
                 // reach LineWritten.
                 try { writer.WriteLine(line); writer.Flush(); }
-                catch { failed = true; }
+                catch { failed = true; writer = null; }
             }
         }
 
@@ -377,7 +377,7 @@ namespace CyberScreenSaverSetup
             }
 
             // ---- write the files: screensaver first ---------------------
-            var written = new List<string>();      // screensavers written
+            var written = new List<string>();      // screensavers written or being written
             var changed = new List<string>();      // retired screensavers removed, for rollback
             bool registered = false;
             try
@@ -385,8 +385,10 @@ namespace CyberScreenSaverSetup
                 foreach (string n in Product.ScrNames)
                 {
                     string target = Path.Combine(Product.System32, n);
-                    WriteReplacing(target, payload);
+                    // Listed before the write, because a write that fails may already have
+                    // deleted the existing file, which the rollback must then restore.
                     written.Add(target);
+                    WriteReplacing(target, payload);
                     SetupLog.Write("wrote " + target);
                 }
                 // Retired files are deleted only after the new screensaver is written. Each one is
