@@ -425,7 +425,7 @@ namespace CyberScreenSaverSetup
                 // Each file's size is cut to whole KB before it is added, so a 3,000-byte file
                 // counts as 2 KB. The payload is added once per screensaver name: a 1,500,000-byte
                 // payload adds 1,464 KB.
-                foreach (string p2 in Directory.GetFiles(Product.ProgramDir)) sizeKb += new FileInfo(p2).Length / 1024;
+                foreach (string file in Directory.GetFiles(Product.ProgramDir)) sizeKb += new FileInfo(file).Length / 1024;
                 sizeKb += (payload.Length / 1024) * Product.ScrNames.Length;
 
                 using (RegistryKey root = Product.UninstallRoot())
@@ -553,12 +553,12 @@ namespace CyberScreenSaverSetup
             // running - a running program cannot delete itself.
             if (Directory.Exists(Product.ProgramDir))
             {
-                foreach (string p3 in Directory.GetFiles(Product.ProgramDir))
+                foreach (string file in Directory.GetFiles(Product.ProgramDir))
                 {
-                    if (runningFromProgramDir && string.Equals(Path.GetFullPath(p3), Path.GetFullPath(self),
+                    if (runningFromProgramDir && string.Equals(Path.GetFullPath(file), Path.GetFullPath(self),
                                                                StringComparison.OrdinalIgnoreCase)) continue;
-                    try { File.Delete(p3); SetupLog.Write("removed " + p3); }
-                    catch (Exception e) { failures.Add(p3); SetupLog.Write("COULD NOT remove " + p3 + ": " + e.Message); }
+                    try { File.Delete(file); SetupLog.Write("removed " + file); }
+                    catch (Exception e) { failures.Add(file); SetupLog.Write("COULD NOT remove " + file + ": " + e.Message); }
                 }
             }
             if (Directory.Exists(Product.PreviousDir))

@@ -122,10 +122,10 @@ namespace CyberScreenSaverSetup
             Detach(body);
             Detach(extra);
             DockPanel p = new DockPanel();
-            TextBlock intro_text = MakeLabel(intro, 13, Ink, FontWeights.Normal);
-            intro_text.Margin = new Thickness(0, 4, 0, 10);
-            DockPanel.SetDock(intro_text, Dock.Top);
-            p.Children.Add(intro_text);
+            TextBlock introText = MakeLabel(intro, 13, Ink, FontWeights.Normal);
+            introText.Margin = new Thickness(0, 4, 0, 10);
+            DockPanel.SetDock(introText, Dock.Top);
+            p.Children.Add(introText);
 
             DockPanel bottom = new DockPanel();
             bottom.Margin = new Thickness(0, 12, 0, 0);
