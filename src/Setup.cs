@@ -591,7 +591,7 @@ namespace CyberScreenSaverSetup
                 try
                 {
                     Process h = Process.Start(new ProcessStartInfo(
-                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "cmd.exe"), cleanup)
+                        Path.Combine(Product.System32, "cmd.exe"), cleanup)
                     { CreateNoWindow = true, UseShellExecute = false });
                     // The command is not waited for, because it has to outlive this process.
                     h.Dispose();

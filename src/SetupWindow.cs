@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
@@ -184,7 +183,7 @@ namespace CyberScreenSaverSetup
 
         internal void ShowInstallPlan()
         {
-            TextBox text = MonoBox(string.Join(Environment.NewLine, new List<string>(Engine.InstallPlan()).ToArray()));
+            TextBox text = MonoBox(string.Join(Environment.NewLine, Engine.InstallPlan()));
             Button install = MakeButton("Install", true);
             Button cancel = MakeButton("Cancel", false);
             install.Click += delegate { Run(false); };
@@ -194,7 +193,7 @@ namespace CyberScreenSaverSetup
 
         private void ShowRemoveConfirm()
         {
-            TextBox text = MonoBox(string.Join(Environment.NewLine, new List<string>(Engine.RemovePlan()).ToArray()));
+            TextBox text = MonoBox(string.Join(Environment.NewLine, Engine.RemovePlan()));
             // Enter triggers Cancel here rather than Remove.
             Button remove = MakeButton("Remove", false);
             Button cancel = MakeButton("Cancel", true);
