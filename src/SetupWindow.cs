@@ -36,7 +36,7 @@ namespace CyberScreenSaverSetup
         public SetupWindow(bool uninstall)
         {
             this.uninstall = uninstall;
-            Title = (uninstall ? "Remove " : "") + "NorleNor™ CyberScreenSaver 2.1.0" + (uninstall ? "" : " Setup");
+            Title = (uninstall ? "Remove " : "") + "NorleNor™ CyberScreenSaver " + Product.Version + (uninstall ? "" : " Setup");
             Width = 820; Height = 660; MinWidth = 640; MinHeight = 480;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             Background = Back; Foreground = Ink;
@@ -47,7 +47,7 @@ namespace CyberScreenSaverSetup
             head.Margin = new Thickness(24, 18, 24, 10);
             DockPanel.SetDock(head, Dock.Top);
             head.Children.Add(MakeLabel("NORLENOR™ CYBERSCREENSAVER", 20, Accent, FontWeights.SemiBold));
-            head.Children.Add(MakeLabel((uninstall ? "REMOVE" : "SETUP") + "  //  VERSION 2.1.0  //  TELRINIA TECH SOLUTIONS LLC", 11, Dim, FontWeights.Normal));
+            head.Children.Add(MakeLabel((uninstall ? "REMOVE" : "SETUP") + "  //  VERSION " + Product.Version + "  //  TELRINIA TECH SOLUTIONS LLC", 11, Dim, FontWeights.Normal));
             Border rule = new Border();
             rule.Height = 1; rule.Background = Line; rule.Margin = new Thickness(0, 12, 0, 0);
             head.Children.Add(rule);
